@@ -1,0 +1,11 @@
+namespace Dalledor.Runtime
+{
+    public enum VertexAttribute
+    {
+        Position,
+        TexCoord,
+        Normal,
+        Tangent,
+        Last,
+    }
+}
