@@ -43,6 +43,25 @@ namespace Dalledor.Runtime
         All = 0xffffffff,
     }
 
+    public struct MeshInfo
+    {
+        public UInt32 vertexCount;
+        public UInt32 indexCount;
+    }
+
+    // The engine's own id for an uploaded asset.
+    public struct AssetUserId
+    {
+        public IntPtr id;
+    }
+
+    public struct Renderable
+    {
+        public AssetUserId mesh;
+        public AssetUserId material;
+        public Float4_4 transform;
+    }
+
     public struct ElementBuffer
     {
         public IntPtr ptr;

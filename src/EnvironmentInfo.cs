@@ -1,0 +1,26 @@
+using System;
+using System.Runtime.InteropServices;
+using Dalledor.Runtime;
+
+namespace Dalledor
+{
+// Disable warnings for missing XML comments on public members.
+#pragma warning disable 1591
+
+    // The device that the runtime feeds.
+    public struct EnvironmentInfo
+    {
+        public TextureSupportFlags textureSupport;
+    }
+
+    // A class, so that null means "no filter". A cylinder is upright (the y axis) and endless.
+    [StructLayout(LayoutKind.Sequential)]
+    public class FilterShape
+    {
+        public FilterShapeType type;
+        public Float3 center;
+        public float radius;
+    }
+
+#pragma warning restore 1591
+}
