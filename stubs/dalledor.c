@@ -4,6 +4,7 @@
  * its API-key licence check are not here: every cloud call is refused. Not thread-safe. */
 #include <ctype.h>
 #include <stdarg.h>
+#include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -137,3 +138,368 @@ void DalledorLocalComputeParamsInit(LocalComputeParams *p)
     p->debugDataDir = NULL;
     p->debugger = NULL;
 }
+
+/* ---- scenes: what the importer keeps and writes, and what the runtime reads ---- */
+typedef struct { uint32_t nv, nt; F3 *pos, *nrm, *tan; F2 *uv; I3 *tri; } SMesh;
+typedef struct { int32_t format, w, h; uint64_t size; uint8_t *data; } STex;
+typedef struct { int32_t mesh, transparent, winding; uint32_t ntex; F44 xf; AABB bounds; TextureDescriptor *tex; } SObj;
+typedef struct {
+    SceneProperties props;
+    uint32_t nmesh, ntex, nobj, nid, nparams;
+    uint32_t cmesh, ctex, cobj, cid, cparams;
+    SMesh *mesh; STex *tex; SObj *obj; SceneId *id;
+    char *params; /* computation parameters: ,"name":value ... */
+} Scene;
+#define PUSH(arr, n, cap) (reserve((void **)&(arr), &(cap), (n) + 1, sizeof *(arr)), &(arr)[(n)++])
+static const char SCENE_FILE[] = "scene.dalledor";
+static const uint32_t MAGIC = 0x52444c44;
+
+static void free_scene(Scene *d)
+{
+    uint32_t i;
+    for (i = 0; i < d->nmesh; i++) { xfree(d->mesh[i].pos); xfree(d->mesh[i].nrm); xfree(d->mesh[i].tan); xfree(d->mesh[i].uv); xfree(d->mesh[i].tri); }
+    for (i = 0; i < d->ntex; i++) xfree(d->tex[i].data);
+    for (i = 0; i < d->nobj; i++) xfree(d->obj[i].tex);
+    xfree(d->mesh); xfree(d->tex); xfree(d->obj); xfree(d->id); xfree(d->params);
+    memset(d, 0, sizeof *d);
+}
+
+/* Reads or writes a scene file, the same calls for both; the bytes written hash into a SceneId. */
+typedef struct { FILE *f; int rd, ok; SceneId h; } Ser;
+static void io(Ser *s, void *p, size_t n)
+{
+    size_t i;
+    int k;
+    if (!n || !s->ok) return;
+    if (s->rd ? fread(p, 1, n, s->f) != n : fwrite(p, 1, n, s->f) != n) s->ok = 0;
+    for (i = 0; i < n; i++) for (k = 0; k < 5; k++) s->h.w[k] = (s->h.w[k] ^ ((uint8_t *)p)[i]) * (16777619u + 2 * k);
+}
+static void io_array(Ser *s, void **p, size_t n)
+{
+    uint8_t has = *p != NULL;
+    io(s, &has, 1);
+    if (s->rd) *p = has && s->ok ? xalloc(n) : NULL;
+    if (*p) io(s, *p, n);
+}
+static void io_scene(Ser *s, Scene *d)
+{
+    uint32_t i, magic = MAGIC;
+    io(s, &magic, 4);
+    io(s, d, 28); /* properties and counts */
+    if (magic != MAGIC || !s->ok) { s->ok = 0; return; }
+    if (s->rd) {
+        memcpy(&d->cmesh, &d->nmesh, 20);
+        d->mesh = xalloc(d->nmesh * sizeof *d->mesh); d->tex = xalloc(d->ntex * sizeof *d->tex); d->obj = xalloc(d->nobj * sizeof *d->obj);
+    }
+    io_array(s, (void **)&d->params, d->nparams + 1);
+    io_array(s, (void **)&d->id, d->nid * sizeof *d->id);
+    for (i = 0; i < d->nmesh; i++) {
+        SMesh *m = &d->mesh[i];
+        io(s, m, 8);
+        io_array(s, (void **)&m->pos, m->nv * sizeof(F3)); io_array(s, (void **)&m->nrm, m->nv * sizeof(F3));
+        io_array(s, (void **)&m->tan, m->nv * sizeof(F3)); io_array(s, (void **)&m->uv, m->nv * sizeof(F2));
+        io_array(s, (void **)&m->tri, m->nt * sizeof(I3));
+    }
+    for (i = 0; i < d->ntex; i++) { io(s, &d->tex[i], 12); io(s, &d->tex[i].size, 8); io_array(s, (void **)&d->tex[i].data, d->tex[i].size); }
+    for (i = 0; i < d->nobj; i++) { io(s, &d->obj[i], offsetof(SObj, tex)); io_array(s, (void **)&d->obj[i].tex, d->obj[i].ntex * sizeof(TextureDescriptor)); }
+}
+static int is_dir(const char *path) { struct stat st; return path && stat(path, &st) == 0 && S_ISDIR(st.st_mode); }
+/* A local scene is one file, or a folder holding that file. */
+static int read_scene(const char *path, Scene *d)
+{
+    char file[4096];
+    Ser s = { NULL, 1, 1, { { 0 } } };
+    snprintf(file, sizeof file, is_dir(path) ? "%s/%s" : "%s", path ? path : "", SCENE_FILE);
+    if (!(s.f = fopen(file, "rb"))) return 0;
+    io_scene(&s, d);
+    fclose(s.f);
+    if (!s.ok) free_scene(d);
+    return s.ok;
+}
+/* Writes the scene to a file, or to a folder (created with its parents) holding it. */
+static int write_scene(Scene *d, const char *path, int folder, SceneId *id)
+{
+    char file[4096];
+    size_t i;
+    Ser s = { NULL, 0, 1, { { 2166136261u, 2166136261u ^ 1, 2166136261u ^ 2, 2166136261u ^ 3, 2166136261u ^ 4 } } };
+    if (!path || !*path) return 0;
+    snprintf(file, sizeof file, "%s", path);
+    for (i = 1; folder && file[i]; i++) if (file[i] == '/') { file[i] = 0; mkdir(file, 0777); file[i] = '/'; }
+    if (folder) { mkdir(file, 0777); snprintf(file + strlen(file), sizeof file - strlen(file), "/%s", SCENE_FILE); }
+    if (!(s.f = fopen(file, "wb"))) return 0;
+    io_scene(&s, d);
+    if (fclose(s.f) != 0) s.ok = 0;
+    if (s.ok && id) *id = s.h;
+    return s.ok;
+}
+/* Appends n chars of text to the computation parameters, as a JSON string when quoted. */
+static void add_params(Scene *d, const char *text, size_t n, int quoted)
+{
+    reserve((void **)&d->params, &d->cparams, d->nparams + 2 * n + 4, 1);
+    if (quoted) d->params[d->nparams++] = '"';
+    for (; n; n--, text++) {
+        if (quoted && (*text == '"' || *text == '\\')) d->params[d->nparams++] = '\\';
+        d->params[d->nparams++] = *text;
+    }
+    if (quoted) d->params[d->nparams++] = '"';
+}
+/* Moves everything of s into d, its handles renumbered after d's own. */
+static void merge(Scene *d, Scene *s)
+{
+    uint32_t i, j, meshes = d->nmesh, textures = d->ntex;
+    for (i = 0; i < s->nmesh; i++) *PUSH(d->mesh, d->nmesh, d->cmesh) = s->mesh[i];
+    for (i = 0; i < s->ntex; i++) *PUSH(d->tex, d->ntex, d->ctex) = s->tex[i];
+    for (i = 0; i < s->nid; i++) *PUSH(d->id, d->nid, d->cid) = s->id[i];
+    for (i = 0; i < s->nobj; i++) {
+        SObj *o = PUSH(d->obj, d->nobj, d->cobj);
+        *o = s->obj[i];
+        o->mesh += meshes;
+        for (j = 0; j < o->ntex; j++) o->tex[j].data += textures;
+    }
+    add_params(d, s->params, s->nparams, 0);
+    xfree(s->mesh); xfree(s->tex); xfree(s->obj); xfree(s->id); xfree(s->params);
+    memset(s, 0, sizeof *s);
+}
+
+/* ---- importer: keeps the input scene, writes it at Finish ---- */
+enum { DONE = 0, WRITE_ERROR = 3, PERMISSION_ERROR = 4, INPUT_READ_ERROR = 8, PARAMETER_ERROR = 9 };
+enum { STATE_OK = 0, STATE_ERROR = 2 };
+static const char REFUSED[] = "the Dalledor cloud refused the API key (this stand-in has no cloud and no licence service)";
+typedef struct { Scene d; int cloud, state, pending, importOnly; char *path, *result, *error; SceneId id; } Importer;
+
+void *DalledorFileImporterCreate(Client *c, const char *path, const char *result, const LocalComputeParams *p)
+{
+    Importer *imp = xalloc(sizeof *imp);
+    imp->path = xstrdup(path);
+    imp->result = xstrdup(result);
+    imp->importOnly = p->settings.importOnly;
+    if (p->settings.append) read_scene(path, &imp->d);
+    return imp;
+}
+void *DalledorCloudImporterCreate(Client *c, const char *apiKey, const char *name, const ImportSettings *s)
+{
+    Importer *imp = xalloc(sizeof *imp);
+    imp->cloud = 1;
+    return imp;
+}
+void DalledorDestroyImporter(Importer *imp)
+{
+    free_scene(&imp->d);
+    xfree(imp->path); xfree(imp->result); xfree(imp->error); xfree(imp);
+}
+void *DalledorGetInputScene(Importer *imp) { return imp; }
+int DalledorGetInputSceneState(Importer *imp) { return imp->state; }
+
+/* The first input error is what Finish answers. */
+static void pend(Importer *imp, int status, const char *what, const char *arg)
+{
+    if (imp->pending) return;
+    imp->pending = status;
+    fail(&imp->error, "%s: %s", what, arg ? arg : "");
+}
+
+int32_t DalledorInsertMesh(Importer *imp, const Mesh *m)
+{
+    SMesh *s = PUSH(imp->d.mesh, imp->d.nmesh, imp->d.cmesh);
+    s->nv = m->vertexCount;
+    s->nt = m->triangleCount;
+    s->pos = xdup(m->vertices, s->nv * sizeof(F3));
+    s->nrm = xdup(m->normals, s->nv * sizeof(F3));
+    s->tan = xdup(m->tangents, s->nv * sizeof(F3));
+    s->uv = xdup(m->texCoords, s->nv * sizeof(F2));
+    s->tri = xdup(m->indices, s->nt * sizeof(I3));
+    return imp->d.nmesh - 1;
+}
+int32_t DalledorInsertTexture(Importer *imp, const Texture *t)
+{
+    STex *s = PUSH(imp->d.tex, imp->d.ntex, imp->d.ctex);
+    s->format = t->format;
+    s->w = t->w;
+    s->h = t->h;
+    s->size = t->dataSize;
+    s->data = xdup(t->data, t->dataSize);
+    return imp->d.ntex - 1;
+}
+static F44 transpose(F44 m)
+{
+    F44 r;
+    int i, k;
+    for (i = 0; i < 4; i++) for (k = 0; k < 4; k++) (&r.c[i].x)[k] = (&m.c[k].x)[i];
+    return r;
+}
+void DalledorInsertObject(Importer *imp, const Object *o)
+{
+    SObj *s;
+    uint32_t i;
+    int bad = o->mesh < 0 || (uint32_t)o->mesh >= imp->d.nmesh;
+    for (i = 0; i < o->material.textureCount; i++) bad |= o->material.textures[i].data < 0 || (uint32_t)o->material.textures[i].data >= imp->d.ntex;
+    if (bad) { imp->state = STATE_ERROR; return; }
+    s = PUSH(imp->d.obj, imp->d.nobj, imp->d.cobj);
+    s->mesh = o->mesh;
+    s->transparent = o->material.transparent;
+    s->winding = o->triangleWinding;
+    s->ntex = o->material.textureCount;
+    s->tex = xdup(o->material.textures, s->ntex * sizeof(TextureDescriptor));
+    s->xf = o->matrixFormat == ROW_MAJOR ? transpose(o->transform) : o->transform;
+    s->bounds = o->bounds;
+}
+void DalledorInsertScene(Importer *imp, SceneId id)
+{
+    if (DalledorSceneIdIsValid(id)) *PUSH(imp->d.id, imp->d.nid, imp->d.cid) = id;
+    else imp->state = STATE_ERROR;
+}
+void DalledorSetSceneProperties(Importer *imp, const SceneProperties *p) { imp->d.props = *p; }
+
+static void set_param(Importer *imp, const char *name, const char *value, int quoted)
+{
+    add_params(&imp->d, ",", 1, 0);
+    add_params(&imp->d, name, strlen(name), 1);
+    add_params(&imp->d, ":", 1, 0);
+    add_params(&imp->d, value, strlen(value), quoted);
+}
+void DalledorSetComputationParameterFloat(Importer *imp, const char *name, double v) { char b[32]; snprintf(b, sizeof b, "%.17g", v); set_param(imp, name, b, 0); }
+void DalledorSetComputationParameterBool(Importer *imp, const char *name, int v) { set_param(imp, name, v ? "true" : "false", 0); }
+void DalledorSetComputationParameterInt(Importer *imp, const char *name, int v) { char b[16]; snprintf(b, sizeof b, "%d", v); set_param(imp, name, b, 0); }
+void DalledorSetComputationParameterString(Importer *imp, const char *name, const char *v) { set_param(imp, name, v, 1); }
+
+/* Returns the end of the JSON value at p, or NULL when it does not parse. */
+static const char *skip_ws(const char *p) { while (isspace((unsigned char)*p)) p++; return p; }
+static const char *json_string(const char *p)
+{
+    if (*p++ != '"') return NULL;
+    for (; *p != '"'; p++) if ((unsigned char)*p < 32 || (*p == '\\' && !*++p)) return NULL;
+    return p + 1;
+}
+static const char *json_value(const char *p)
+{
+    char *end;
+    p = skip_ws(p);
+    if (*p == '"') return json_string(p);
+    if (*p == '{' || *p == '[') {
+        char close = *p == '{' ? '}' : ']';
+        if (*(p = skip_ws(p + 1)) == close) return p + 1;
+        for (;;) {
+            if (close == '}') {
+                if (!(p = json_string(skip_ws(p))) || *(p = skip_ws(p)) != ':') return NULL;
+                p++;
+            }
+            if (!(p = json_value(p))) return NULL;
+            if (*(p = skip_ws(p)) == close) return p + 1;
+            if (*p++ != ',') return NULL;
+        }
+    }
+    if (!strncmp(p, "true", 4) || !strncmp(p, "null", 4)) return p + 4;
+    if (!strncmp(p, "false", 5)) return p + 5;
+    strtod(p, &end);
+    return end == p ? NULL : end;
+}
+void DalledorSetComputationParametersJson(Importer *imp, const char *json)
+{
+    const char *begin = json ? skip_ws(json) : "", *end = *begin == '{' ? json_value(begin) : NULL;
+    if (!end || *skip_ws(end)) { pend(imp, PARAMETER_ERROR, "computation parameters are not a JSON object", json); return; }
+    begin = skip_ws(begin + 1);
+    if (*begin == '}') return;
+    add_params(&imp->d, ",", 1, 0);
+    add_params(&imp->d, begin, end - 1 - begin, 0);
+}
+
+static void extend(AABB *b, F3 p)
+{
+    int k;
+    for (k = 0; k < 3; k++) {
+        float v = (&p.x)[k], *lo = &b->min.x + k, *hi = &b->max.x + k;
+        if (v < *lo) *lo = v;
+        if (v > *hi) *hi = v;
+    }
+}
+static F3 to_scene(F3 a, const FileImportParams *p)
+{
+    F3 r = a;
+    if (p->zIsUp) { r.y = a.z; r.z = -a.y; }
+    if (!p->rightHanded) r.z = -r.z;
+    return r;
+}
+static int32_t obj_index(char **s, uint32_t n)
+{
+    long i = strtol(*s, s, 10);
+    return i < 0 ? (int32_t)(n + i) : (int32_t)i - 1;
+}
+/* An OBJ file as one mesh and one object: corners with the same v/vt/vn share a vertex, polygons fan into triangles. */
+typedef struct { F3 p; int32_t first; } ObjPosition;
+typedef struct { int32_t v, t, n, next; } ObjCorner;
+static int read_obj(Importer *imp, const char *path, const FileImportParams *p)
+{
+    FILE *f = path ? fopen(path, "r") : NULL;
+    char line[4096], *q;
+    ObjPosition *v = NULL; F2 *vt = NULL; F3 *vn = NULL; ObjCorner *c = NULL; I3 *tri = NULL;
+    uint32_t nv = 0, cv = 0, nvt = 0, cvt = 0, nvn = 0, cvn = 0, nc = 0, cc = 0, nt = 0, ct = 0, i;
+    int ok = f != NULL;
+    while (ok && fgets(line, sizeof line, f)) {
+        if (!strncmp(line, "v ", 2)) { ObjPosition *o = PUSH(v, nv, cv); sscanf(line + 2, "%f %f %f", &o->p.x, &o->p.y, &o->p.z); o->first = -1; }
+        else if (!strncmp(line, "vt ", 3)) { F2 *t = PUSH(vt, nvt, cvt); sscanf(line + 3, "%f %f", &t->x, &t->y); }
+        else if (!strncmp(line, "vn ", 3)) { F3 *n = PUSH(vn, nvn, cvn); sscanf(line + 3, "%f %f %f", &n->x, &n->y, &n->z); }
+        else if (!strncmp(line, "f ", 2)) {
+            int32_t corner[3], count;
+            for (q = line + 2, count = 0; *(q = (char *)skip_ws(q)); count++) {
+                int32_t k[3] = { obj_index(&q, nv), -1, -1 }, at;
+                if (*q == '/' && *++q != '/') k[1] = obj_index(&q, nvt);
+                if (*q == '/') { q++; k[2] = obj_index(&q, nvn); }
+                if (k[0] < 0 || k[0] >= (int32_t)nv || k[1] < -1 || k[1] >= (int32_t)nvt || k[2] < -1 || k[2] >= (int32_t)nvn) { ok = 0; break; }
+                for (at = v[k[0]].first; at >= 0 && (c[at].t != k[1] || c[at].n != k[2]); at = c[at].next);
+                if (at < 0) {
+                    ObjCorner *n = PUSH(c, nc, cc);
+                    n->v = k[0]; n->t = k[1]; n->n = k[2]; n->next = v[k[0]].first;
+                    at = v[k[0]].first = nc - 1;
+                }
+                corner[count < 2 ? count : 2] = at;
+                if (count >= 2) { I3 *t = PUSH(tri, nt, ct); t->x = corner[0]; t->y = corner[1]; t->z = corner[2]; corner[1] = corner[2]; }
+            }
+        }
+    }
+    if (f) fclose(f);
+    if (ok) {
+        SMesh *m = PUSH(imp->d.mesh, imp->d.nmesh, imp->d.cmesh);
+        SObj *o = PUSH(imp->d.obj, imp->d.nobj, imp->d.cobj);
+        m->nv = nc; m->nt = nt; m->tri = tri; tri = NULL;
+        m->pos = xalloc(nc * sizeof(F3));
+        if (nvt) m->uv = xalloc(nc * sizeof(F2));
+        if (nvn) m->nrm = xalloc(nc * sizeof(F3));
+        for (i = 0; i < nc; i++) {
+            m->pos[i] = to_scene(v[c[i].v].p, p);
+            if (m->uv && c[i].t >= 0) m->uv[i] = vt[c[i].t];
+            if (m->nrm && c[i].n >= 0) m->nrm[i] = to_scene(vn[c[i].n], p);
+            if (i == 0) o->bounds.min = o->bounds.max = m->pos[0];
+            extend(&o->bounds, m->pos[i]);
+        }
+        for (i = 0; !p->rightHanded && i < nt; i++) { int32_t s = m->tri[i].y; m->tri[i].y = m->tri[i].z; m->tri[i].z = s; }
+        o->mesh = imp->d.nmesh - 1;
+        o->xf = identity();
+    }
+    xfree(v); xfree(vt); xfree(vn); xfree(c); xfree(tri);
+    return ok;
+}
+
+static const char *FILE_TYPES[] = { "Automatic", "DalledorRepository", "OBJ", "LAS", "XYZ" };
+void DalledorImportFromFile(Importer *imp, int type, const char *path, const FileImportParams *p)
+{
+    size_t n = path ? strlen(path) : 0;
+    Scene s;
+    memset(&s, 0, sizeof s);
+    if (type == 0) type = n > 4 && !strcasecmp(path + n - 4, ".obj") ? 2 : 1;
+    if (type == 2) { if (!read_obj(imp, path, p)) pend(imp, INPUT_READ_ERROR, "cannot read OBJ file", path); }
+    else if (type == 1) { if (read_scene(path, &s)) merge(&imp->d, &s); else pend(imp, INPUT_READ_ERROR, "cannot read Dalledor repository", path); }
+    else pend(imp, INPUT_READ_ERROR, type < 5 ? FILE_TYPES[type] : "unknown", "this input file type cannot be read");
+}
+int DalledorImportFinish(Importer *imp, int waitForCompletion)
+{
+    const char *to = imp->importOnly ? imp->path : imp->result;
+    SceneId id;
+    if (imp->pending) return imp->pending;
+    if (imp->cloud) { fail(&imp->error, "%s", REFUSED); return PERMISSION_ERROR; }
+    if (!write_scene(&imp->d, to, 1, &id)) { fail(&imp->error, "cannot write scene: %s", to ? to : ""); return WRITE_ERROR; }
+    imp->id = id;
+    return DONE;
+}
+const char *DalledorImportGetError(Importer *imp) { return imp->error; }
+SceneId DalledorImportGetSceneId(Importer *imp) { return imp->id; }
+const char *DalledorImportGetLocator(Importer *imp) { return ""; }
