@@ -503,3 +503,175 @@ int DalledorImportFinish(Importer *imp, int waitForCompletion)
 const char *DalledorImportGetError(Importer *imp) { return imp->error; }
 SceneId DalledorImportGetSceneId(Importer *imp) { return imp->id; }
 const char *DalledorImportGetLocator(Importer *imp) { return ""; }
+
+/* ---- runtime: streams its scenes' assets, textures before the materials that use them ---- */
+enum { MATERIAL, TEXTURE, MESH }; /* AssetType */
+enum { CONNECTED, CONNECTION_ERROR = 2 };
+typedef struct { int state; void *id; } Asset; /* state: 0 not queued, 1 queued, 2 loaded */
+typedef struct Runtime Runtime;
+typedef struct RScene { struct RScene *next; Runtime *rt; Scene d; F44 xf; int status; Asset *a[3]; } RScene;
+typedef struct Job { struct Job *next; Runtime *rt; RScene *s; int type, handed; uint32_t index; void *id; } Job;
+struct Runtime { RScene *scenes; Job *loads, *unloads; };
+typedef struct { uint32_t width, height; int32_t format, colorSpace; uint32_t numMipLevels, dataByteSize; int32_t type; uint32_t metaDataByteSize; } TextureInfo;
+typedef struct { int32_t transparent; void *texture[4]; } MaterialInfo;
+typedef struct { uint8_t *ptr; uint32_t capacity, size, stride, flags; } ElementBuffer;
+typedef struct { uint8_t *ptr; uint32_t size, flags; } ByteBuffer;
+typedef struct { AABB bounds; int32_t numLodLevels; float unitsToMeters; D44 ecefToLocal, localToEcef; } SceneInfo;
+typedef struct { int32_t resourceLoadsActive, resourceLoadsPending, residentTiles, residentTilesLoaded, assetLoadsPending; } StreamingState;
+
+void *DalledorRuntimeCreate(Client *c, uint32_t env, uint32_t flags) { return xalloc(sizeof(Runtime)); }
+static void queue(Job **list, Runtime *rt, RScene *s, int type, uint32_t index, void *id)
+{
+    Job *j = xalloc(sizeof *j);
+    while (*list) list = &(*list)->next;
+    *list = j;
+    j->rt = rt; j->s = s; j->type = type; j->index = index; j->id = id;
+    if (s) s->a[type][index].state = 1;
+}
+static void unlink_job(Job **list, Job *j) { while (*list != j) list = &(*list)->next; *list = j->next; xfree(j); }
+static Job *next_job(Job *j) { for (; j && j->handed; j = j->next); if (j) j->handed = 1; return j; }
+static void free_jobs(Job *j) { while (j) { Job *n = j->next; xfree(j); j = n; } }
+void DalledorRuntimeDestroy(Runtime *rt)
+{
+    RScene *s;
+    for (s = rt->scenes; s; s = s->next) s->rt = NULL;
+    free_jobs(rt->loads);
+    free_jobs(rt->unloads);
+    xfree(rt);
+}
+static RScene *add_scene(Runtime *rt, int status)
+{
+    RScene *s = xalloc(sizeof *s), **at = &rt->scenes;
+    while (*at) at = &(*at)->next;
+    *at = s;
+    s->rt = rt; s->status = status; s->xf = identity();
+    return s;
+}
+void *DalledorSceneCreateLocal(Runtime *rt, const char *path)
+{
+    RScene *s = add_scene(rt, CONNECTED);
+    if (!read_scene(path, &s->d)) { s->status = CONNECTION_ERROR; fail(NULL, "cannot open scene: %s", path ? path : ""); }
+    s->a[MATERIAL] = xalloc(s->d.nobj * sizeof(Asset));
+    s->a[TEXTURE] = xalloc(s->d.ntex * sizeof(Asset));
+    s->a[MESH] = xalloc(s->d.nmesh * sizeof(Asset));
+    return s;
+}
+static uint32_t count(RScene *s, int type) { return type == MATERIAL ? s->d.nobj : type == TEXTURE ? s->d.ntex : s->d.nmesh; }
+void DalledorSceneDestroy(RScene *s)
+{
+    Runtime *rt = s->rt;
+    Job *j, *n;
+    RScene **at;
+    uint32_t i;
+    int t;
+    if (rt) {
+        for (t = 0; t < 3; t++) for (i = 0; i < count(s, t); i++) if (s->a[t][i].state == 2) queue(&rt->unloads, rt, NULL, t, 0, s->a[t][i].id);
+        for (j = rt->loads; j; j = n) { n = j->next; if (j->s == s && j->handed) j->s = NULL; else if (j->s == s) unlink_job(&rt->loads, j); }
+        for (at = &rt->scenes; *at != s; at = &(*at)->next);
+        *at = s->next;
+    }
+    free_scene(&s->d);
+    xfree(s->a[0]); xfree(s->a[1]); xfree(s->a[2]); xfree(s);
+}
+int DalledorSceneGetConnectionStatus(RScene *s) { return s->status; }
+void DalledorSceneSetTransform(RScene *s, const F44 *m) { s->xf = *m; }
+void DalledorSceneGetInfo(RScene *s, SceneInfo *info)
+{
+    uint32_t i;
+    memset(info, 0, sizeof *info);
+    for (i = 0; i < s->d.nobj; i++) {
+        if (i == 0) info->bounds = s->d.obj[0].bounds;
+        extend(&info->bounds, s->d.obj[i].bounds.min);
+        extend(&info->bounds, s->d.obj[i].bounds.max);
+    }
+    info->numLodLevels = 1;
+    info->unitsToMeters = s->d.props.unitsToMeters;
+    for (i = 0; i < 16; i += 5) info->ecefToLocal.m[i] = info->localToEcef.m[i] = 1;
+}
+
+void DalledorRuntimeUpdate(Runtime *rt)
+{
+    RScene *s;
+    uint32_t i, k;
+    for (s = rt->scenes; s; s = s->next) {
+        for (i = 0; i < s->d.ntex; i++) if (!s->a[TEXTURE][i].state) queue(&rt->loads, rt, s, TEXTURE, i, NULL);
+        for (i = 0; i < s->d.nobj; i++) {
+            SObj *o = &s->d.obj[i];
+            for (k = 0; k < o->ntex && s->a[TEXTURE][o->tex[k].data].state == 2; k++);
+            if (k == o->ntex && !s->a[MATERIAL][i].state) queue(&rt->loads, rt, s, MATERIAL, i, NULL);
+            if (s->a[MATERIAL][i].state && !s->a[MESH][o->mesh].state) queue(&rt->loads, rt, s, MESH, o->mesh, NULL);
+        }
+    }
+}
+void *DalledorRuntimeNextAssetLoad(Runtime *rt) { return next_job(rt->loads); }
+void *DalledorRuntimeNextAssetUnload(Runtime *rt) { return next_job(rt->unloads); }
+static int loaded(RScene *s, uint32_t i) { return s->a[MATERIAL][i].state == 2 && s->a[MESH][s->d.obj[i].mesh].state == 2; }
+void DalledorRuntimeGetStreamingState(Runtime *rt, StreamingState *st)
+{
+    RScene *s;
+    Job *j;
+    uint32_t i;
+    memset(st, 0, sizeof *st);
+    for (j = rt->loads; j; j = j->next) st->assetLoadsPending++;
+    for (s = rt->scenes; s; s = s->next) for (i = 0; s->status == CONNECTED && i < s->d.nobj; i++) { st->residentTiles++; st->residentTilesLoaded += loaded(s, i); }
+}
+
+int DalledorAssetLoadGetType(Job *j) { return j->type; }
+void DalledorAssetLoadGetTextureInfo(Job *j, TextureInfo *info)
+{
+    STex *t = &j->s->d.tex[j->index];
+    uint32_t i, k;
+    memset(info, 0, sizeof *info);
+    info->width = t->w; info->height = t->h; info->format = t->format;
+    info->numMipLevels = 1; info->dataByteSize = (uint32_t)t->size;
+    for (i = j->s->d.nobj; i--;) for (k = 0; k < j->s->d.obj[i].ntex; k++) {
+        TextureDescriptor *d = &j->s->d.obj[i].tex[k];
+        if ((uint32_t)d->data == j->index) { info->type = d->type; info->colorSpace = d->colorSpace; }
+    }
+}
+void DalledorAssetLoadGetMaterialInfo(Job *j, MaterialInfo *info)
+{
+    SObj *o = &j->s->d.obj[j->index];
+    uint32_t k;
+    memset(info, 0, sizeof *info);
+    info->transparent = o->transparent;
+    for (k = 0; k < o->ntex; k++) if (o->tex[k].type >= 0 && o->tex[k].type < 4) info->texture[o->tex[k].type] = j->s->a[TEXTURE][o->tex[k].data].id;
+}
+void DalledorAssetLoadGetMeshInfo(Job *j, uint32_t *info) { info[0] = j->s->d.mesh[j->index].nv; info[1] = j->s->d.mesh[j->index].nt * 3; }
+void DalledorAssetLoadGetTextureData(Job *j, const ByteBuffer *b)
+{
+    STex *t = &j->s->d.tex[j->index];
+    memcpy(b->ptr, t->data, t->size < b->size ? t->size : b->size);
+}
+/* Copies n elements of size bytes into the buffer, up to its capacity, element size and stride. */
+static void copy_elements(const ElementBuffer *b, const void *src, uint32_t size, uint32_t n)
+{
+    uint32_t i, stride = b->stride ? b->stride : b->size;
+    for (i = 0; b->ptr && src && i < n && i < b->capacity; i++) memcpy(b->ptr + i * stride, (const uint8_t *)src + i * size, size < b->size ? size : b->size);
+}
+void DalledorAssetLoadGetMeshData(Job *j, const ElementBuffer *attributes, int count, const ElementBuffer *indices)
+{
+    SMesh *m = &j->s->d.mesh[j->index];
+    const void *src[4] = { m->pos, m->uv, m->nrm, m->tan };
+    uint32_t i, size[4] = { sizeof(F3), sizeof(F2), sizeof(F3), sizeof(F3) }, stride = indices->stride ? indices->stride : indices->size;
+    for (i = 0; i < (uint32_t)count && i < 4; i++) copy_elements(&attributes[i], src[i], size[i], m->nv);
+    for (i = 0; indices->ptr && i < m->nt * 3 && i < indices->capacity; i++) {
+        uint32_t v = (uint32_t)(&m->tri->x)[i];
+        uint16_t v16 = (uint16_t)v;
+        memcpy(indices->ptr + i * stride, indices->size == 2 ? (void *)&v16 : (void *)&v, indices->size == 2 ? 2 : 4);
+    }
+}
+void DalledorAssetLoadFinish(Job *j, void *id)
+{
+    Runtime *rt = j->rt;
+    if (!j->s) queue(&rt->unloads, rt, NULL, j->type, 0, id); /* its scene is gone */
+    else { j->s->a[j->type][j->index].state = 2; j->s->a[j->type][j->index].id = id; }
+    unlink_job(&rt->loads, j);
+}
+int DalledorAssetUnloadGetType(Job *j) { return j->type; }
+void *DalledorAssetUnloadGetUserId(Job *j) { return j->id; }
+void DalledorAssetUnloadFinish(Job *j) { unlink_job(&j->rt->unloads, j); }
+
+/* The Dalledor cloud is not here: its scenes cannot connect. */
+void *DalledorSceneCreate(Runtime *rt, const char *apiKey, const char *locator) { fail(NULL, "%s", REFUSED); return add_scene(rt, CONNECTION_ERROR); }
+void *DalledorSceneCreatePublic(Runtime *rt, const char *link) { return DalledorSceneCreate(rt, NULL, link); }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Dalledor.Import;
+using Dalledor.Runtime;
 
 namespace Dalledor.Tests
 {
@@ -17,6 +18,11 @@ namespace Dalledor.Tests
         public static Importer LocalImporter(string dir)
         {
             return new Importer(Path.Combine(dir, "input"), Path.Combine(dir, "scene"), Importer.LocalComputeParams.Default());
+        }
+
+        public static AssetUserId Id(int id)
+        {
+            return new AssetUserId { id = (IntPtr)id };
         }
 
         // A unit square of two triangles in the xy plane.
