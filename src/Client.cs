@@ -22,8 +22,8 @@ namespace Dalledor
         {
             if (m_client == IntPtr.Zero)
             {
-                m_memory = new MemoryFunctions { ctx = IntPtr.Zero, Alloc = Allocate, Dealloc = Deallocate };
-                m_logger = new LoggerFunctions { ctx = IntPtr.Zero, Log = Log };
+                m_memory = new MemoryFunctions { Alloc = Allocate, Dealloc = Deallocate };
+                m_logger = new LoggerFunctions { Log = Log };
                 m_client = NativeMethods.DalledorClientCreate(ref m_memory, ref m_logger);
             }
             return m_client;

@@ -1,12 +1,8 @@
-using System;
 using System.Runtime.InteropServices;
 using Dalledor.Runtime;
 
 namespace Dalledor
 {
-// Disable warnings for missing XML comments on public members.
-#pragma warning disable 1591
-
     // The device that the runtime feeds.
     public struct EnvironmentInfo
     {
@@ -21,6 +17,4 @@ namespace Dalledor
         public Float3 center;
         public float radius;
     }
-
-#pragma warning restore 1591
 }

@@ -2,9 +2,6 @@ using System;
 
 namespace Dalledor.Runtime
 {
-// Disable warnings for missing XML comments on public members.
-#pragma warning disable 1591
-
     // An asset for the engine to upload: read its info and data, then Finish it with the engine's own id.
     public class AssetLoad
     {
@@ -16,9 +13,8 @@ namespace Dalledor.Runtime
         public MaterialInfo MaterialInfo { get { MaterialInfo info = new MaterialInfo(); NativeMethods.DalledorAssetLoadGetMaterialInfo(m_ptr, ref info); return info; } }
         public MeshInfo MeshInfo { get { MeshInfo info = new MeshInfo(); NativeMethods.DalledorAssetLoadGetMeshInfo(m_ptr, ref info); return info; } }
 
-        // Copies the texture's data into the buffer, up to its byteSize.
         public void GetTextureData(ByteBuffer buffer) { NativeMethods.DalledorAssetLoadGetTextureData(m_ptr, ref buffer); }
-        // One buffer per VertexAttribute (ptr zero: not wanted), and one for 16- or 32-bit indices.
+        // One buffer per VertexAttribute (ptr zero: not wanted), one for 16- or 32-bit indices.
         public void GetMeshData(ElementBuffer[] vertexAttributes, ElementBuffer indices)
         {
             NativeMethods.DalledorAssetLoadGetMeshData(m_ptr, vertexAttributes, vertexAttributes.Length, ref indices);
@@ -37,6 +33,4 @@ namespace Dalledor.Runtime
         public AssetUserId UserId { get { return NativeMethods.DalledorAssetUnloadGetUserId(m_ptr); } }
         public void Finish() { NativeMethods.DalledorAssetUnloadFinish(m_ptr); }
     }
-
-#pragma warning restore 1591
 }
