@@ -164,7 +164,7 @@ static void add_params(Scene *d, const char *text, size_t n)
 	d->params = p;
 	d->nparams += n;
 }
-/* Reads or writes a scene file, the same calls for both; the bytes written hash into a SceneId. */
+/* Reads or writes a scene file, the same calls for both; the bytes written (not read) hash into a SceneId. */
 typedef struct { FILE *f; int rd, ok; SceneId h; } Ser;
 static void io(Ser *s, void *p, size_t n)
 {
@@ -172,7 +172,7 @@ static void io(Ser *s, void *p, size_t n)
 	int k;
 	if (!n || !s->ok) return;
 	if (s->rd ? fread(p, 1, n, s->f) != n : fwrite(p, 1, n, s->f) != n) s->ok = 0;
-	for (i = 0; i < n; i++) for (k = 0; k < 5; k++) s->h.w[k] = (s->h.w[k] ^ ((uint8_t *)p)[i]) * (16777619u + 2 * k);
+	for (i = 0; !s->rd && i < n; i++) for (k = 0; k < 5; k++) s->h.w[k] = (s->h.w[k] ^ ((uint8_t *)p)[i]) * (16777619u + 2 * k);
 }
 static void io_array(Ser *s, void **p, size_t n)
 {
