@@ -125,10 +125,10 @@ namespace Dalledor
     }
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate int StreamRead(IntPtr userptr, [In] byte[] contents, uint size);
+    public delegate int StreamRead(IntPtr userptr, [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] byte[] contents, uint size);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate int StreamWrite(IntPtr userptr, [In] byte[] contents, uint size);
+    public delegate int StreamWrite(IntPtr userptr, [In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] byte[] contents, uint size);
 
     public enum TextureFormat
     {
