@@ -35,7 +35,7 @@ namespace Dalledor
             lock (m_sizes)
             {
                 m_sizes[p] = (long)size;
-                m_stats.AllocatedBytes += (UInt64)(long)size;
+                m_stats.AllocatedBytes += (UInt64)size;
                 m_stats.PeakBytes = Math.Max(m_stats.PeakBytes, m_stats.AllocatedBytes);
             }
             return p;

@@ -42,8 +42,6 @@ namespace Dalledor
 
     public delegate void Logger(LogLevel l, String msg);
 
-#pragma warning restore 1591
-
     namespace Runtime
     {
 // Disable warnings for missing XML comments on public members.
@@ -107,7 +105,7 @@ namespace Dalledor
             public void SetTransform(Float4_4 transform) { NativeMethods.DalledorSceneSetTransform(this, ref transform); }
             public SceneInfo Info { get { SceneInfo info = new SceneInfo(); NativeMethods.DalledorSceneGetInfo(this, ref info); return info; } }
             // NOTE!!! Only useful to identify identical scene pointers
-            public UInt64 Id { get { return (ulong)(Int64)(IntPtr)this; } }
+            public UInt64 Id { get { return (ulong)(IntPtr)this; } }
         }
 
         public class SceneCopy : NativeObject
